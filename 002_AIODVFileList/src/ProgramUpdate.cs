@@ -17,8 +17,8 @@ namespace AIODVFileList
 {
     public class ProgramUpdate : Form
     {
-        public static readonly string key = "PLACEHOLDER_AES_KEY_32_BYTES_000";
-        public static readonly string iv = "PLACEHOLDER_IV16";
+        public static readonly string key = "REPLACE_WITH_32_BYTE_SECRET_KEY!";
+        public static readonly string iv = "REPLACE_16B_IV!!";
 
         public  bool bRunrunasRestart = false;
         public  bool bRunrunasDownloadStart = false; //강제다운로드 요청
@@ -34,7 +34,7 @@ namespace AIODVFileList
         private static string m_strGW_Protocol = "http://";
 
         // 다운로드 폴더 및 파일
-         private static string m_strDownloadFileFolder = "C:\\Temp\\";
+         private static string m_strDownloadFileFolder = Path.GetPathRoot(Path.GetTempPath()) + "Temp\\";
          private static string m_strDownloadFileListName = "aiodvfilelist.xml";
 
         public string m_strStartProgram;               // 파일다운로드 완료후 시작 프로그램
@@ -52,6 +52,7 @@ namespace AIODVFileList
         public string m_strAppStartupPath;
         public string m_strCurrentUICulture="ko-KR"; //다국어 지원
         private static string m_strlabel1Text = "";
+        private static readonly object m_objLabel1TextLock = new object(); // 진행 이벤트와 완료 이벤트가 다른 스레드에서 호출됨
         
         private System.Threading.Thread      m_InstallFileDownloadThread;
 
@@ -424,8 +425,11 @@ namespace AIODVFileList
             string strTextInstallLabel1 = String.Format("{0}% complete...", e.ProgressPercentage);
 
              m_nInstallDownloadPercentage = e.ProgressPercentage;
-             if (m_strlabel1Text != AIODVFileList.Properties.Resources.FR0010012) //@
-                m_strlabel1Text = strTextInstallLabel1;
+             lock (m_objLabel1TextLock)
+             {
+                 if (m_strlabel1Text != AIODVFileList.Properties.Resources.FR0010012) //@
+                    m_strlabel1Text = strTextInstallLabel1;
+             }
 
         }
 
@@ -1140,7 +1144,10 @@ namespace AIODVFileList
         /// <param name="e"></param>
         private void FileInstallAsyncCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            m_strlabel1Text = AIODVFileList.Properties.Resources.FR0010012;
+            lock (m_objLabel1TextLock)
+            {
+                m_strlabel1Text = AIODVFileList.Properties.Resources.FR0010012;
+            }
             if (File.Exists(m_strXMLFilePath))
                 File.Delete(m_strXMLFilePath);
 
