@@ -76,7 +76,7 @@ namespace JobsTests
         {
             using (var folder = Folder("<installversion>1.0.0.2</installversion><install>setup.exe;" + Time + "</install>", out _))
             {
-                string marker = Path.Combine(folder.Dir, "installer.ran");
+                string marker = Path.Combine(folder.Bin, "setup.exe.args");
                 string source = Path.Combine(folder.Dir, "setup.cs");
                 File.WriteAllText(source, "class Setup { static void Main() { System.IO.File.WriteAllText(@\"" + marker + "\", \"ran\"); } }");
                 Process.Start("mcs", "-out:" + Path.Combine(folder.Dir, "srv", "updatefile_37", "setup.exe") + " " + source).WaitForExit();
@@ -84,9 +84,7 @@ namespace JobsTests
 
                 folder.RunUpdater();
 
-                for (int i = 0; i < 50 && !File.Exists(marker); i++)
-                    System.Threading.Thread.Sleep(200);
-                Assert.True(File.Exists(marker));
+                Assert.True(folder.Started("setup.exe"));
                 Assert.Contains("/updatefile_37/setup.exe", folder.Requests);
                 Assert.DoesNotContain("[Install] Installation failed", File.ReadAllText(folder.Log));
                 Assert.False(folder.Started("aiodv-viewer.exe"));
