@@ -112,6 +112,8 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
 {
     char *data = read_file(path), *line, *next, *insert, *p;
     FILE *f;
+    if (val == NULL)
+        val = "";
     if (data == NULL)
         data = calloc(1, 1);
     find_key(data, section, key, &line, &next, &insert);
@@ -124,19 +126,19 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
     }
     if (line != NULL) {
         fwrite(data, 1, line - data, f);
-        fprintf(f, "%s=%s\r\n", key, val ? val : "");
+        fprintf(f, "%s=%s\r\n", key, val);
         fputs(next, f);
     } else if (insert != NULL) {
         fwrite(data, 1, insert - data, f);
         if (insert > data && insert[-1] != '\n')
             fputs("\r\n", f);
-        fprintf(f, "%s=%s\r\n", key, val ? val : "");
+        fprintf(f, "%s=%s\r\n", key, val);
         fputs(insert, f);
     } else {
         fputs(data, f);
         if (*data && data[strlen(data) - 1] != '\n')
             fputs("\r\n", f);
-        fprintf(f, "[%s]\r\n%s=%s\r\n", section, key, val ? val : "");
+        fprintf(f, "[%s]\r\n%s=%s\r\n", section, key, val);
     }
     fclose(f);
     free(data);
