@@ -53,6 +53,11 @@ namespace JobsTests
             {
                 folder.Run("configed.exe", "gateway", "set", "192.0.2.7", "9443");
                 Assert.Equal((0, "192.0.2.7:9443"), folder.Run("configed.exe", "gateway", "get", "-", "-"));
+
+                // an IP that does not decrypt is an ENCDEC error, not ":port"
+                string store = Path.Combine(folder.Dir, "xdg", "VirtualStore", folder.Bin.Substring(3), "Config.ini");
+                File.WriteAllText(store, File.ReadAllText(store).Replace(Gateway(store, "IP"), "192.0.2.7"));
+                Assert.Equal((6, ""), folder.Run("configed.exe", "gateway", "get", "-", "-"));
             }
         }
 

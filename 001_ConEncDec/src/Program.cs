@@ -166,7 +166,7 @@ namespace ConEncDec
                     return;
                 }
                 string strLowArgs0 = args[0].ToLower();
-                strLowArgs0.Trim();
+                strLowArgs0 = strLowArgs0.Trim();
                 if (strLowArgs0 != "gateway")
                 {                   
                     Environment.Exit((int)_AIOINTEGRITY_ERROR.AIOINTEGRITY_ERROR_INVALID_PARAMETER);
@@ -174,14 +174,14 @@ namespace ConEncDec
                 }
                 m_strExeType = args[1];
                 m_strExeType = m_strExeType.ToLower();
-                m_strExeType.Trim();
+                m_strExeType = m_strExeType.Trim();
 
 
                 m_strDefaultIP = args[2];
-                m_strDefaultIP.Trim();
+                m_strDefaultIP = m_strDefaultIP.Trim();
                 m_strDefaultPort = args[3];
                 m_strDefaultPort = m_strDefaultPort.ToLower();
-                m_strDefaultPort.Trim();
+                m_strDefaultPort = m_strDefaultPort.Trim();
 
                 if (m_strDefaultIP == "" || m_strDefaultPort == "")
                 {
@@ -276,7 +276,7 @@ namespace ConEncDec
                     m_strDefaultPort = temp.ToString();
                     string retPort = AESDecrypt(256, m_strDefaultPort);
 
-                    if (retConvert != "" || m_strDefaultPort != "")
+                    if (retConvert != "" && retPort != "")
                     {
                         Console.WriteLine(retConvert + ":" + retPort);
                         Environment.Exit((int)_AIOINTEGRITY_ERROR.AIOINTEGRITY_ERROR_SUCCESS);

@@ -867,8 +867,9 @@ namespace AIODVFileList
                     }
                 }
             }
-            catch(Exception)
+            catch(Exception ex)
             {
+                WriteLog("Program start failed : " + ex.Message);
             }
         }
 

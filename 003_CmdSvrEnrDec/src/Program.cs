@@ -118,7 +118,7 @@ namespace CmdSvrEnrDec
                     System.Environment.Exit(3);
                 }
                 string strArg0 = args[0].ToLower();
-                strArg0.Trim();
+                strArg0 = strArg0.Trim();
 
                 if (strArg0 != "-cmdsvr")
                 {
@@ -126,20 +126,20 @@ namespace CmdSvrEnrDec
                 }
                 m_strExeType = args[1];
                 m_strExeType = m_strExeType.ToLower();
-                m_strExeType.Trim();
+                m_strExeType = m_strExeType.Trim();
 
                 m_strDefaultData = args[2];
-                m_strDefaultData.Trim();
+                m_strDefaultData = m_strDefaultData.Trim();
 
                 m_strDefaultKey = args[3];
-                m_strDefaultKey.Trim();
+                m_strDefaultKey = m_strDefaultKey.Trim();
 
                 if (m_strDefaultData == "" || m_strDefaultKey == "")
                 {
                     System.Environment.Exit(3);
                 }
 
-                m_strDefaultIv = m_strDefaultKey.Substring(0, 16);
+                m_strDefaultIv = m_strDefaultKey.Substring(0, Math.Min(16, m_strDefaultKey.Length));
                 m_strDefaultIv.Trim();
 
                 if (m_strExeType == "encrypt")
