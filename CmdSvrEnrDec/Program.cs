@@ -115,14 +115,14 @@ namespace CmdSvrEnrDec
             {
                 if (args.Count() < 4)
                 {
-                    System.Environment.Exit(3);
+                    System.Environment.Exit((int)_AIOINTEGRITY_ERROR.AIOINTEGRITY_ERROR_INVALID_PARAMETER);
                 }
                 string strArg0 = args[0].ToLower();
                 strArg0 = strArg0.Trim();
 
                 if (strArg0 != "-cmdsvr")
                 {
-                    System.Environment.Exit(3);
+                    System.Environment.Exit((int)_AIOINTEGRITY_ERROR.AIOINTEGRITY_ERROR_INVALID_PARAMETER);
                 }
                 m_strExeType = args[1];
                 m_strExeType = m_strExeType.ToLower();
@@ -136,7 +136,7 @@ namespace CmdSvrEnrDec
 
                 if (m_strDefaultData == "" || m_strDefaultKey == "")
                 {
-                    System.Environment.Exit(3);
+                    System.Environment.Exit((int)_AIOINTEGRITY_ERROR.AIOINTEGRITY_ERROR_INVALID_PARAMETER);
                 }
 
                 m_strDefaultIv = m_strDefaultKey.Substring(0, Math.Min(16, m_strDefaultKey.Length));
@@ -152,12 +152,12 @@ namespace CmdSvrEnrDec
                 }
                 else
                 {
-                    System.Environment.Exit(3);
+                    System.Environment.Exit((int)_AIOINTEGRITY_ERROR.AIOINTEGRITY_ERROR_INVALID_PARAMETER);
                 }
             }
             finally
             {
-                System.Environment.Exit(2);
+                System.Environment.Exit((int)_AIOINTEGRITY_ERROR.AIOINTEGRITY_ERROR_UNKNOWN);
             }
         }
     }
