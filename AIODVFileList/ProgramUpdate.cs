@@ -233,11 +233,11 @@ namespace AIODVFileList
 
             FileStream fileStream = new FileStream(m_strLogFilePath, FileMode.Append, FileAccess.Write);
 
-            StreamWriter StreamWriter = new StreamWriter(fileStream, Encoding.UTF8);
+            StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.UTF8);
 
-            StreamWriter.WriteLine(strLogDate+" "+strLog);
-            StreamWriter.Flush();
-            StreamWriter.Close();
+            streamWriter.WriteLine(strLogDate+" "+strLog);
+            streamWriter.Flush();
+            streamWriter.Close();
             fileStream.Close();
         }
 

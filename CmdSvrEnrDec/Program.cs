@@ -49,7 +49,7 @@ namespace CmdSvrEnrDec
                 aesProvider.IV = System.Text.Encoding.UTF8.GetBytes(m_strDefaultIv);
 
                 ICryptoTransform encryptor = aesProvider.CreateEncryptor(aesProvider.Key, aesProvider.IV);
-                byte[] strAesData = null;
+                byte[] aesData = null;
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
@@ -58,9 +58,9 @@ namespace CmdSvrEnrDec
                         cryptoStream.Write(toEncryptBytes, 0, toEncryptBytes.Length);
                     }
 
-                    strAesData = memoryStream.ToArray();
+                    aesData = memoryStream.ToArray();
                 }
-                return Convert.ToBase64String(strAesData);
+                return Convert.ToBase64String(aesData);
             }
             catch (Exception)
             {
@@ -88,19 +88,19 @@ namespace CmdSvrEnrDec
                 aesProvider.Key = System.Text.Encoding.UTF8.GetBytes(m_strDefaultKey);
                 aesProvider.IV = System.Text.Encoding.UTF8.GetBytes(m_strDefaultIv);
 
-                ICryptoTransform encryptor = aesProvider.CreateDecryptor();
-                byte[] strAesData = null;
+                ICryptoTransform decryptor = aesProvider.CreateDecryptor();
+                byte[] aesData = null;
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
-                    using (CryptoStream cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
+                    using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Write))
                     {
-                        var plainTextBytes = Convert.FromBase64String(input);
-                        cryptoStream.Write(plainTextBytes, 0, plainTextBytes.Length);
+                        var toDecryptBytes = Convert.FromBase64String(input);
+                        cryptoStream.Write(toDecryptBytes, 0, toDecryptBytes.Length);
                     }
 
-                    strAesData = memoryStream.ToArray();
+                    aesData = memoryStream.ToArray();
                 }
-                return System.Text.Encoding.UTF8.GetString(strAesData);
+                return System.Text.Encoding.UTF8.GetString(aesData);
             }
             catch (Exception)
             {

@@ -93,8 +93,8 @@ namespace ConEncDec
                 {
                     using (var cs = new CryptoStream(ms, encrypt, CryptoStreamMode.Write))
                     {
-                        byte[] xXml = Encoding.UTF8.GetBytes(input);
-                        cs.Write(xXml, 0, xXml.Length);
+                        byte[] inputBytes = Encoding.UTF8.GetBytes(input);
+                        cs.Write(inputBytes, 0, inputBytes.Length);
                     }
 
                     xBuff = ms.ToArray();
@@ -138,8 +138,8 @@ namespace ConEncDec
                 {
                     using (var cs = new CryptoStream(ms, decrypt, CryptoStreamMode.Write))
                     {
-                        byte[] xXml = Convert.FromBase64String(input);
-                        cs.Write(xXml, 0, xXml.Length);
+                        byte[] inputBytes = Convert.FromBase64String(input);
+                        cs.Write(inputBytes, 0, inputBytes.Length);
                     }
 
                     xBuff = ms.ToArray();
