@@ -195,7 +195,7 @@ namespace AIODVFileList
             {
                 RijndaelManaged aes = new RijndaelManaged();
 
-                if (KeyType == (int)128)
+                if (KeyType == 128)
                 {
                     aes.KeySize = 128;
                 }
@@ -295,12 +295,11 @@ namespace AIODVFileList
              m_strLogFilePath = m_strVirtualLogsStorePath + "\\AIODownload.log";
              DeleteLogs();
 
-             StringBuilder sbBuff = new StringBuilder();
-             sbBuff = new StringBuilder(255);
+             StringBuilder sbBuff = new StringBuilder(255);
              string strConfigFile = "";
              string strBuff = m_strAppStartupPath + "\\configed.exe";
 
-             strConfigFile = m_strCurrentDir + "\\Config.ini"; ;
+             strConfigFile = m_strCurrentDir + "\\Config.ini";
             if (File.Exists(strConfigFile))
             {
                 GetPrivateProfileString("OPTION", "RUNCURRENTPATH", "", sbBuff, 255, strConfigFile);
@@ -335,14 +334,11 @@ namespace AIODVFileList
 
             if (File.Exists(strBuff))
             {
-                string data = "";
                 GetPrivateProfileString("GATEWAY", "IP", "", sbBuff, 255, strConfigFile);
-                data = sbBuff.ToString();
-                HostIP = AESDecrypt(256, data);
+                HostIP = AESDecrypt(256, sbBuff.ToString());
                 sbBuff.Clear();
                 GetPrivateProfileString("GATEWAY", "PORT", "", sbBuff, 255, strConfigFile);
-                data = sbBuff.ToString();
-                WebPort = AESDecrypt(256, data);
+                WebPort = AESDecrypt(256, sbBuff.ToString());
             }
             else
             {
@@ -417,7 +413,7 @@ namespace AIODVFileList
         {
             // Displays the operation identifier, and the transfer progress.
             Console.WriteLine("{0} downloaded {1} of {2} bytes. {3}% complete...",
-                (string)e.UserState,
+                e.UserState,
                 e.BytesReceived,
                 e.TotalBytesToReceive,
                 e.ProgressPercentage);
@@ -579,7 +575,7 @@ namespace AIODVFileList
 
                                             if (bSelfFile == true)
                                             {
-                                                string strSelfOld = m_strAppStartupPath + "/" + FileName + "old";;
+                                                string strSelfOld = m_strAppStartupPath + "/" + FileName + "old";
                                                 string strSelf = m_strAppStartupPath + "/" + FileName;
 
                                                 if (File.Exists(strSelfOld))
@@ -904,8 +900,7 @@ namespace AIODVFileList
                     string strInstallVersion = settings.GetValue("installversion", "");
                     string strLocalInstallVersion = "0.0.0.0";
 
-                    StringBuilder sbBuff = new StringBuilder();
-                    sbBuff = new StringBuilder(255);
+                    StringBuilder sbBuff = new StringBuilder(255);
 
                     if (strInstallVersion != "")
                     {

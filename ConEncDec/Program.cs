@@ -145,8 +145,7 @@ namespace ConEncDec
                     xBuff = ms.ToArray();
                 }
 
-                string resultVal = Encoding.UTF8.GetString(xBuff);
-                return resultVal;
+                return Encoding.UTF8.GetString(xBuff);
             }
             catch (Exception)
             {
